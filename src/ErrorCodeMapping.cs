@@ -1,4 +1,3 @@
-using ArtifactTool.Exceptions;
 using System.Collections.Generic;
 
 namespace ArtifactTool

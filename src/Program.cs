@@ -78,8 +78,15 @@ namespace ArtifactTool
                 }
             }            
             // Parses the category and command positional arguments into a Program instance, then
-            // calls OnExecute or OnValidationError and returns that method's exit code.
-            return CommandLineApplication.Execute<Program>(args);
+            // calls OnExecute or OnValidationError and returns that method's exit code. The
+            // library's default help option is left out, so "-?" reaches ShouldShowHelp or the
+            // command's own help option.
+            using (var app = new CommandLineApplication<Program>())
+            {
+                app.Conventions.UseAttributes().SetRemainingArgsPropertyOnModel().UseOnExecuteMethodFromModel()
+                    .UseOnValidationErrorMethodFromModel().UseConstructorInjection();
+                return app.Execute(args);
+            }
         }
 
         /// <summary>

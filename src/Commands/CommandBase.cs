@@ -399,11 +399,11 @@ namespace ArtifactTool.Commands
         /// </summary>
         public bool OutputsOnConsole { get; private set; }
 
-        public CommandCategoryAttribute(string categoryName, string commandName, string showOnEnvVar = null, bool outputsOnConsole = false)
+        public CommandCategoryAttribute(string commandName, string subCommandName, string requiredEnvironmentVariable = null, bool outputsOnConsole = false)
         {
-            CategoryName = categoryName;
-            CommandName = commandName;
-            ShowOnlyOnEnvVar = showOnEnvVar;
+            CategoryName = commandName;
+            CommandName = subCommandName;
+            ShowOnlyOnEnvVar = requiredEnvironmentVariable;
             OutputsOnConsole = outputsOnConsole;
         }
     }

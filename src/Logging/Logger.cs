@@ -6,6 +6,7 @@ using Serilog.Core;
 using Serilog.Events;
 using Serilog.Extensions.Logging;
 using Serilog.Formatting.Compact;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace ArtifactTool.Logging
 {
@@ -65,7 +66,7 @@ namespace ArtifactTool.Logging
                             config.Enrich.With(new UtcTimestampEnricher());
                         }
 
-                        if (loggerConfig.ConsoleStreamDestination != LoggerConsoleStreamDestination.None)
+                        if (loggerConfig.ConsoleStreamDestination != LoggerConsoleStreamDestination.IgnoreAll)
                         {
                             LogEventLevel? stderrThreshold;
 
