@@ -38,7 +38,7 @@ namespace ArtifactTool.Commands.UPack
                 // Unmapped service exceptions become InternalError and keep the service message.
                 if (e is VssServiceException)
                 {
-                    throw new ArtifactToolException(ErrorCode.InternalError, Resource.ServiceException + " " + e.Message);
+                    throw new ArtifactToolException(ErrorCode.InternalError, string.Format(Resource.ServiceException, e.Message));
                 }
 
                 throw;
