@@ -107,17 +107,7 @@ namespace Microsoft.VisualStudio.Services.UPack.WebApi.Generated.Packaging
         public async Task AddPackageVersionAsync(string project, string feed, string packageName, UPackPackageMetadata metadata, CancellationToken cancellationToken)
         {
             string packageFolder = Directory.CreateDirectory(Path.Combine(FeedFolder(project, feed), packageName)).FullName;
-            try
-            {
-                using (var writer = new StreamWriter(new FileStream(Path.Combine(packageFolder, metadata.Version + ".json"), FileMode.CreateNew)))
-                {
-                    await writer.WriteAsync(JsonConvert.SerializeObject(metadata).AsMemory(), cancellationToken).ConfigureAwait(false);
-                }
-            }
-            catch (IOException) when (File.Exists(Path.Combine(packageFolder, metadata.Version + ".json")))
-            {
-                throw new PackageAlreadyExistsException($"The feed {feed} already contains version {metadata.Version} of package {packageName}.");
-            }
+            await File.WriteAllTextAsync(Path.Combine(packageFolder, metadata.Version + ".json"), JsonConvert.SerializeObject(metadata), cancellationToken).ConfigureAwait(false);
         }
 
         private string FeedFolder(string project, string feed)
@@ -137,8 +127,6 @@ namespace Microsoft.VisualStudio.Services.Packaging.UPackClientShared.Logging
 {
     public interface ILogger
     {
-        void WriteException(Exception exception);
-
         void WriteMessage(string message);
 
         void WriteVerbose(string message);
