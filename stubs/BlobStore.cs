@@ -364,10 +364,8 @@ namespace Microsoft.VisualStudio.Services.BlobStore.WebApi
         public async Task<PublishResult> PublishAsync(string fullPath, ArtifactPublishOptions publishOptions, string manifestFileOutputPath, CancellationToken cancellationToken)
         {
             string root = System.IO.Path.GetFullPath(fullPath);
-            List<string> files = Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories)
-                .Select(file => System.IO.Path.GetRelativePath(root, file).Replace(System.IO.Path.DirectorySeparatorChar, '/'))
+            List<string> files = RelativeFiles(root)
                 .Where(file => !publishOptions.IgnoreSpecialFiles || !file.Split('/').SkipLast(1).Contains(".git"))
-                .OrderBy(file => file, StringComparer.Ordinal)
                 .ToList();
             var blobs = await Task.WhenAll(files.Select(file => store.PutFileAsync(System.IO.Path.Combine(root, file), cancellationToken))).ConfigureAwait(false);
 
@@ -414,6 +412,16 @@ namespace Microsoft.VisualStudio.Services.BlobStore.WebApi
             long[] sizes = await Task.WhenAll(manifest.Items.Select(item => store.GetToFileAsync(item.Blob.Id, System.IO.Path.Combine(root, item.Path.TrimStart('/')), cancellationToken))).ConfigureAwait(false);
             tracer.Info($"{sizes.Length} out of {manifest.Items.Count} files processed");
             tracer.Info($"Downloaded {sizes.Sum()} out of {manifest.Items.Sum(item => item.Blob.Size)} bytes");
+        }
+
+        /// <summary>
+        /// The paths of the files under the folder, relative and with / between names, in order.
+        /// </summary>
+        internal static IEnumerable<string> RelativeFiles(string folder)
+        {
+            return Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)
+                .Select(file => System.IO.Path.GetRelativePath(folder, file).Replace(System.IO.Path.DirectorySeparatorChar, '/'))
+                .OrderBy(file => file, StringComparer.Ordinal);
         }
 
         public void Dispose()

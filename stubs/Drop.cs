@@ -202,7 +202,7 @@ namespace Microsoft.VisualStudio.Services.Drop.App.Core
         {
             string dropFolder = DropFolder(dropName);
             var items = new List<object>();
-            foreach (string path in DropFiles(dropFolder))
+            foreach (string path in DedupManifestArtifactClient.RelativeFiles(dropFolder))
             {
                 byte[] content = await File.ReadAllBytesAsync(Path.Combine(dropFolder, path), cancellationToken).ConfigureAwait(false);
                 items.Add(new { path = "/" + path, blobId = DedupIdentifier.OfContent(content).ValueString, length = content.LongLength, itemType = nameof(FileBlobType.File) });
@@ -220,7 +220,8 @@ namespace Microsoft.VisualStudio.Services.Drop.App.Core
             string dropFolder = DropFolder(name);
             List<BlobToFileMapping> files = context.DownloadMode == DropDownloadSelectionMode.Manifest
                 ? context.FileList.ToList()
-                : DropFiles(dropFolder).Select(path => new BlobToFileMapping { ItemPath = "/" + path }).ToList();
+                : DedupManifestArtifactClient.RelativeFiles(dropFolder).Select(path => new BlobToFileMapping { ItemPath = "/" + path }).ToList();
+            string destination = Path.GetFullPath(context.Destination);
             long downloadedBytes = 0;
             foreach (BlobToFileMapping file in files)
             {
@@ -238,7 +239,7 @@ namespace Microsoft.VisualStudio.Services.Drop.App.Core
                     throw new InvalidDataException($"The file {file.ItemPath} of drop {name} does not match its blob id or length.");
                 }
 
-                string destinationPath = Path.Combine(Path.GetFullPath(context.Destination), relativePath);
+                string destinationPath = Path.Combine(destination, relativePath);
                 Directory.CreateDirectory(Path.GetDirectoryName(destinationPath));
                 await File.WriteAllBytesAsync(destinationPath, content, cancellationToken).ConfigureAwait(false);
                 downloadedBytes += content.LongLength;
@@ -257,13 +258,6 @@ namespace Microsoft.VisualStudio.Services.Drop.App.Core
             }
 
             return dropFolder;
-        }
-
-        private static IEnumerable<string> DropFiles(string dropFolder)
-        {
-            return Directory.EnumerateFiles(dropFolder, "*", SearchOption.AllDirectories)
-                .Select(path => Path.GetRelativePath(dropFolder, path).Replace(Path.DirectorySeparatorChar, '/'))
-                .OrderBy(path => path, StringComparer.Ordinal);
         }
 
         public void Dispose()
