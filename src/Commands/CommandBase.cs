@@ -319,14 +319,13 @@ namespace ArtifactTool.Commands
                 var sb = new System.Text.StringBuilder();
                 string line = string.Empty;
 
-                // ReadLine drops the line breaks, so lines are joined with nothing between them
-                // and written as one line.
+                // ReadLine drops the line breaks, so each line is written back with one.
                 while ((line = await sr.ReadLineAsync().ConfigureAwait(false)) != null)
                 {
-                    sb.Append(line);
+                    sb.AppendLine(line);
                 }
 
-                Console.WriteLine(sb.ToString());
+                Console.Write(sb.ToString());
             }
         }
 

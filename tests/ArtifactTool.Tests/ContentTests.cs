@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -77,6 +80,12 @@ namespace ArtifactTool.Tests
             var written = run.RunWithService("manifest", "download", "--node", manifestId, "--manifest-path", run.Path("copy.json"));
             Assert.Equal(0, written.ExitCode);
             Assert.Equal(manifest, File.ReadAllText(run.Path("copy.json")));
+
+            // Any blob can be printed, and its line breaks are kept.
+            string lines = "first\nsecond\n";
+            run.RunWithService("content", "upload", "--source", run.MakeFolder("lines", ("lines.txt", lines)));
+            string linesId = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(lines)));
+            Assert.Equal(lines, run.RunWithService("manifest", "download", "--node", linesId).Out);
         }
 
         [Fact]
