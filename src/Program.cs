@@ -174,11 +174,11 @@ namespace ArtifactTool
                 ProgramLogger.LogError(helpMsg.ToString());
                 return (int)ErrorCode.CmdLineParsingFailed;
             }
-            catch (Exception ex) when (ex is TargetInvocationException)
+            catch (Exception ex) when (ex is TargetInvocationException || ex is AggregateException)
             { 
-                // Unwraps nested TargetInvocationExceptions. The loop stops at the first inner
-                // exception of any other type, so that one's ArtifactToolException error code can
-                // become the exit code.
+                // Unwraps the AggregateException or nested TargetInvocationExceptions. The loop stops
+                // at the first inner exception of any other type, so that one's
+                // ArtifactToolException error code can become the exit code.
                 Exception innerException;
                 while ((innerException = ex.InnerException) != null)
                 {
@@ -195,8 +195,7 @@ namespace ArtifactTool
                     return (int)errorCode;
                 }
 
-                // Any other exception, including an AggregateException that is not unwrapped here,
-                // gets exit code InternalError.
+                // Any other exception gets exit code InternalError.
                 ProgramLogger.LogError(ex, "Encountered an unexpected error.");
                 return (int)ErrorCode.InternalError;
             }
