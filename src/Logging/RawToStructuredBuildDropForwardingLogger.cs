@@ -67,40 +67,39 @@ namespace ArtifactTool.Logging
         private bool TryStructuredParse(string rawMessage, out FormattedLogValues structuredMessage, out EventId eventId)
         {
             var processingMatch = processingStatusRegex.Match(rawMessage);
-            if (processingMatch.Success && processingMatch.Groups.Count == 3)
+            // AllowThousands accepts separators, e.g. "1,048,576" parses to 1048576; a match whose
+            // numbers do not parse is forwarded unchanged.
+            if (processingMatch.Success && processingMatch.Groups.Count == 3 &&
+                int.TryParse(processingMatch.Groups[1].Value, System.Globalization.NumberStyles.AllowThousands, null, out int processedFiles) &&
+                int.TryParse(processingMatch.Groups[2].Value, System.Globalization.NumberStyles.AllowThousands, null, out int totalFiles))
             {
-                // int.Parse without AllowThousands throws on a value like "1,234" or on
-                // non-numeric text captured by (.*), and the exception reaches the caller.
-                int processedFiles = int.Parse(processingMatch.Groups[1].Value);
-                int totalFiles = int.Parse(processingMatch.Groups[2].Value);
                 structuredMessage = new FormattedLogValues("{ProcessedFiles} out of {TotalFiles} files processed", processedFiles, totalFiles);
                 eventId = EventIds.ProcessingFilesEventId;
                 return true;
             }
 
             var uploadingMatch = uploadingStatusRegex.Match(rawMessage);
-            if (uploadingMatch.Success && uploadingMatch.Groups.Count == 3)
+            if (uploadingMatch.Success && uploadingMatch.Groups.Count == 3 &&
+                long.TryParse(uploadingMatch.Groups[1].Value, System.Globalization.NumberStyles.AllowThousands, null, out long uploadedBytes) &&
+                long.TryParse(uploadingMatch.Groups[2].Value, System.Globalization.NumberStyles.AllowThousands, null, out long totalBytes))
             {
-                // AllowThousands accepts separators, e.g. "1,048,576" parses to 1048576; other
-                // non-numeric text throws.
-                long uploadedBytes = long.Parse(uploadingMatch.Groups[1].Value, System.Globalization.NumberStyles.AllowThousands);
-                long totalBytes = long.Parse(uploadingMatch.Groups[2].Value, System.Globalization.NumberStyles.AllowThousands);
                 structuredMessage = new FormattedLogValues("{UploadedBytes} out of {TotalBytes} bytes uploaded", uploadedBytes, totalBytes);
                 eventId = EventIds.UploadingEventId;
                 return true;
             }
 
             var downloadingMatch = downloadingStatusRegex.Match(rawMessage);
-            if (downloadingMatch.Success && downloadingMatch.Groups.Count == 3)
+            if (downloadingMatch.Success && downloadingMatch.Groups.Count == 3 &&
+                long.TryParse(downloadingMatch.Groups[1].Value, System.Globalization.NumberStyles.AllowThousands, null, out long downloadedBytes) &&
+                long.TryParse(downloadingMatch.Groups[2].Value, System.Globalization.NumberStyles.AllowThousands, null, out long totalDownloadBytes))
             {
-                long downloadedBytes = long.Parse(downloadingMatch.Groups[1].Value, System.Globalization.NumberStyles.AllowThousands);
-                long totalBytes = long.Parse(downloadingMatch.Groups[2].Value, System.Globalization.NumberStyles.AllowThousands);
-                structuredMessage = new FormattedLogValues("{DownloadedBytes} out of {TotalBytes} bytes downloaded", downloadedBytes, totalBytes);
+                structuredMessage = new FormattedLogValues("{DownloadedBytes} out of {TotalBytes} bytes downloaded", downloadedBytes, totalDownloadBytes);
                 eventId = EventIds.DownloadingEventId;
                 return true;
             }
 
-            // No pattern matched; the caller then forwards the original message unchanged.
+            // No pattern matched with numbers that parse; the caller then forwards the original
+            // message unchanged.
             structuredMessage = null;
             eventId = default(EventId);
             return false;
