@@ -48,16 +48,27 @@ namespace ArtifactTool.Commands
                 Log.LogInformation("Downloading manifest to: " + ManifestDownloadPath);
             }
 
-            // The node id is parsed before the download, so a malformed id throws here and no
-            // request is sent.
-            var id = DedupIdentifier.Create(ManifestNodeId);
             try
             {
+                // The node id is parsed before the download, so a malformed id throws here and no
+                // request is sent.
+                var id = DedupIdentifier.Create(ManifestNodeId);
                 await manager.DownloadFileToPathAsync(id, ManifestDownloadPath, (Uri)null, CancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             }
             catch (TaskCanceledException tce) when (!cancelledByCtrlC)
             {
+                if (writeToConsole)
+                {
+                    TryDeleteFile(ManifestDownloadPath);
+                }
+
                 return ErrorCode.TimeoutWhilstDownloadingManifest;
+            }
+            catch when (writeToConsole)
+            {
+                // A failed download leaves no temp file behind.
+                TryDeleteFile(ManifestDownloadPath);
+                throw;
             }
 
             if (writeToConsole)
