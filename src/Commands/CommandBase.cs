@@ -93,13 +93,12 @@ namespace ArtifactTool.Commands
         }
 
         /// <summary>
-        /// Exit code 2 is returned when command-line validation fails, so it is separate from the
-        /// ErrorCode values that ExecuteAsync returns.
+        /// A failed command-line validation is reported as a command-line parsing failure.
         /// </summary>
         protected virtual int OnValidationError(ValidationResult result)
         {
             CommandBaseLogger.LogError($"Error processing command line: {result.ErrorMessage}");
-            return 2;
+            return (int)ErrorCode.CmdLineParsingFailed;
         }
 
         public abstract Task<ErrorCode> ExecuteAsync();
@@ -126,7 +125,7 @@ namespace ArtifactTool.Commands
             }
             catch (OperationCanceledException) when (cancelledByCtrlC)
             {
-                return 14;
+                return (int)ErrorCode.CmdCancelledByUser;
             }
         }
 
