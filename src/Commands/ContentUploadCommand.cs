@@ -68,20 +68,20 @@ namespace ArtifactTool.Commands
             try
             {
                 // Special files and folders are ignored unless --ignoreNothing is passed.
-                PublishResult manifestArtifactClient = await manager.PublishAsync(sourcesPath, new ArtifactPublishOptions(!IgnoreNothing), manifestPath, CancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                PublishResult publishResult = await manager.PublishAsync(sourcesPath, new ArtifactPublishOptions(!IgnoreNothing), manifestPath, CancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                 // With no --publish-result-path the publish result JSON goes to stdout; this is
                 // why the command is marked as writing to the console.
                 if (string.IsNullOrEmpty(PublishResultPath))
                 {
                     TextWriter stdout = Console.Out;
-                    JsonSerializer.Value.Serialize(stdout, manifestArtifactClient);
+                    JsonSerializer.Value.Serialize(stdout, publishResult);
                     await stdout.FlushAsync();
                 }
                 else
                 {
                     using (var textWriter = fileSystem.OpenTextWriter(PublishResultPath))
                     {
-                        JsonSerializer.Value.Serialize(textWriter, manifestArtifactClient);
+                        JsonSerializer.Value.Serialize(textWriter, publishResult);
                         await textWriter.FlushAsync();
                     }
                 }

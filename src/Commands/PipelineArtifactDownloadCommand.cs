@@ -53,9 +53,9 @@ namespace ArtifactTool.Commands
                 // Download all files
                 Log.LogInformation($"Downloading artifact '{ArtifactName}' with manifest ID '{manifestId}' to path '{Path}'.");
                 // Wall-clock timing for the log line only; it does not affect the result.
-                var stopWatch = DateTimeOffset.UtcNow;
+                var startTime = DateTimeOffset.UtcNow;
                 await manager.DownloadAsync(manifestId, Path, CancellationToken);
-                var duration = DateTimeOffset.UtcNow - stopWatch;
+                var duration = DateTimeOffset.UtcNow - startTime;
 
                 Log.LogInformation($"Successfully downloaded artifact '{ArtifactName}' with manifest ID '{manifestId}' to path '{Path}' in '{duration.TotalSeconds}' seconds.");
                 return ErrorCode.Success;

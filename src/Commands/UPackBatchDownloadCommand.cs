@@ -20,7 +20,7 @@ namespace ArtifactTool.Commands
 
         [Required]
         [Option("--package-list-json", Description = "Path to a json file specifying the packages to download. File format:\r\n{\r\n    \"Requests\": [\r\n        {\r\n            \"Feed\": \"<feed>\",\r\n            \"PackageName\": \"<package name>\",\r\n            \"PackageVersion\": \"<version>\",\r\n            \"Path\": \"<output directory>\"\r\n        }\r\n    ]\r\n}")]
-        public string ResponseJsonPath { get; set; }
+        public string PackageListJsonPath { get; set; }
 
         [Option("--max-concurrency", Description = "The maximum number of packages to download in parallel. Defaults to 8.")]
         public int MaxConcurrency { get; set; } = 8;
@@ -31,7 +31,7 @@ namespace ArtifactTool.Commands
         /// </summary>
         public override async Task<ErrorCode> ExecuteAsync()
         {
-            var requestListFromFile = UPackBatchPackageDownloadRequest.ReadFromFile(ResponseJsonPath);
+            var requestListFromFile = UPackBatchPackageDownloadRequest.ReadFromFile(PackageListJsonPath);
 
             var allRequests = new List<Task>();
             // MaxConcurrency must be at least 1: zero would make the first WaitAsync wait forever,

@@ -29,8 +29,8 @@ namespace ArtifactTool.Logging
     }
     public static class Logger
     {
-        private const string TimestampForamt = "yyyy-MM-dd HH:mm:ss.fff";
-        private const string LocalTimeLogTemplate = "[{Timestamp: " + TimestampForamt + "} {Level:u4}] {Message:lj}{NewLine}{Exception}";
+        private const string TimestampFormat = "yyyy-MM-dd HH:mm:ss.fff";
+        private const string LocalTimeLogTemplate = "[{Timestamp: " + TimestampFormat + "} {Level:u4}] {Message:lj}{NewLine}{Exception}";
 
         private const string UtcTimestampFormat = "yyyy-MM-dd HH:mm:ss.fffZ";
         private const string UtcLogTemplate = "[{UtcTimestamp:o} {Level:u4}] {Message:lj}{NewLine}{Exception}";
