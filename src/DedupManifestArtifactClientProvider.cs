@@ -51,7 +51,6 @@ namespace ArtifactTool
             // BaseAddress, which the factory-built client then targets.
             DedupStoreHttpClient dedupStoreHttpClient = await AsyncHttpRetryHelper<DedupStoreHttpClient>.InvokeAsync(() =>
             {
-                Uri serviceEndpointUrl = new Uri(serviceUrl);
                 return conn.GetClientAsync<DedupStoreHttpClient>(CancellationToken.None);
             }, maxAttempts: 5, tracer: tracer, cancellationToken: cancellationToken);
 

@@ -189,10 +189,8 @@ namespace ArtifactTool
 
                 if (ex is ArtifactToolException artifactToolException)
                 {
-
-                    var errorCode = artifactToolException.ErrorCode;
                     ProgramLogger.LogError(artifactToolException.Message);
-                    return (int)errorCode;
+                    return (int)artifactToolException.ErrorCode;
                 }
 
                 // Any other exception gets exit code InternalError.

@@ -239,7 +239,7 @@ namespace ArtifactTool.Commands
             // the fallback.
             if (informationalVersion.Any())
             {
-                productVersion = informationalVersion.First().InformationalVersion.ToString();
+                productVersion = informationalVersion.First().InformationalVersion;
             }
             else
             {

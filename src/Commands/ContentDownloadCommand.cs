@@ -62,9 +62,9 @@ namespace ArtifactTool.Commands
 
             try
             {
-                await manager.DownloadAsyncWithManifestPath(ManifestPath, DestinationPath, (Uri)null, CancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                await manager.DownloadAsyncWithManifestPath(ManifestPath, DestinationPath, null, CancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             }
-            catch (TaskCanceledException tce) when (!cancelledByCtrlC)
+            catch (TaskCanceledException) when (!cancelledByCtrlC)
             {
                 return ErrorCode.TimeoutWhilstDownloadingContent;
             }

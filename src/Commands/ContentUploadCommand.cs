@@ -88,7 +88,7 @@ namespace ArtifactTool.Commands
                 // Ends the console output with a newline, even when the result went to a file.
                 Console.Write(Environment.NewLine);
             }
-            catch (TaskCanceledException tce) when (!cancelledByCtrlC)
+            catch (TaskCanceledException) when (!cancelledByCtrlC)
             {
                 return ErrorCode.TimeoutWhilstUploadingContent;
             }

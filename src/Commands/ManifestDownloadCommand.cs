@@ -53,9 +53,9 @@ namespace ArtifactTool.Commands
                 // The node id is parsed before the download, so a malformed id throws here and no
                 // request is sent.
                 var id = DedupIdentifier.Create(ManifestNodeId);
-                await manager.DownloadFileToPathAsync(id, ManifestDownloadPath, (Uri)null, CancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                await manager.DownloadFileToPathAsync(id, ManifestDownloadPath, null, CancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             }
-            catch (TaskCanceledException tce) when (!cancelledByCtrlC)
+            catch (TaskCanceledException) when (!cancelledByCtrlC)
             {
                 if (writeToConsole)
                 {

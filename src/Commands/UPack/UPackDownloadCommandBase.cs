@@ -57,12 +57,9 @@ namespace ArtifactTool.Commands.UPack
                 });
             // Both tasks have finished here, so reading Result below does not block.
             await Task.WhenAll(dedupClient, packagingService);
-            
-            var uPackSharedClient =
-                new UPackSharedClient(dedupClient.Result, packagingService.Result, new ArtifactToolUPackClientLogger(Log),
-                    new SemverWildcardPatternParser());
 
-            return uPackSharedClient;
+            return new UPackSharedClient(dedupClient.Result, packagingService.Result, new ArtifactToolUPackClientLogger(Log),
+                new SemverWildcardPatternParser());
         }
 
         private static void WriteMetadataToConsole(UPackPackageMetadata metadata)
